@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using Microsoft.Extensions.Logging;
 using Microsoft.UI.Xaml;
 
 namespace JalneTec.RenreRix
@@ -21,6 +22,16 @@ namespace JalneTec.RenreRix
         public App()
         {
             InitializeComponent();
+        }
+
+        /// <summary>
+        /// Sends Uno's and the handlers' this.Log() lines to the console.
+        /// </summary>
+        public static void InitializeLogging()
+        {
+            var factory = Microsoft.Extensions.Logging.LoggerFactory.Create(builder => builder.AddConsole());
+            Uno.Extensions.LogExtensionPoint.AmbientLoggerFactory = factory;
+            Uno.UI.Adapter.Microsoft.Extensions.Logging.LoggingAdapter.Initialize();
         }
 
         protected override void OnLaunched(LaunchActivatedEventArgs args)

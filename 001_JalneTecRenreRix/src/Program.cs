@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using Microsoft.UI.Xaml;
+using Uno.UI.Hosting;
 
 namespace JalneTec.RenreRix;
 
@@ -8,7 +9,7 @@ public class Program
     static void Main(string[] args)
     {
         App.InitializeLogging();
-        Microsoft.UI.Xaml.Application.Start(static _ => new App());
+        UnoPlatformHostBuilder.Create().App(() => new App()).UseX11().Build().Run();
     }
 }
 

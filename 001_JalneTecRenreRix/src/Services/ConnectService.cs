@@ -54,7 +54,7 @@ public class ConnectService : IDisposable
     public ConnectService(string version)
     {
         Version = version;
-        server = new Socks5Server(DefaultPort, log: AddLog);
+        server = new Socks5Server(DefaultPort, username: "", password: "", log: AddLog);
         // Only one device address is kept. If a second device connects, its address replaces the
         // first, and any disconnect clears the value to null.
         server.ClientPresenceChanged += (address, present) =>
