@@ -42,6 +42,13 @@ namespace JalneTec.RenreRix
             };
             MainWindow.Content = new MainPage();
 
+            // With DEVSERVER_PORT set, the dev server's app-control requests are answered on this window.
+            if (Uno.UI.RemoteControl.RemoteControlClient.Initialize() is { } devServer)
+            {
+                Uno.UI.App.Mcp.Client.Helpers.ClientHotReloadProcessorHelper.SetCurrentWindow(MainWindow);
+                _ = new Uno.UI.App.Mcp.Client.MCPHandler(devServer);
+            }
+
             if (OperatingSystem.IsMacOS())
             {
                 try

@@ -26,8 +26,8 @@ using Uno.UI.RemoteControl;
 using Uno.UI.RemoteControl.Messages;
 using Uno.UI.RemoteControl.HotReload.Messages;
 using SkiaSharp;
-using Uno.UI.Toolkit.DevTools.Input;
-using Uno.UI.Toolkit.DevTools.Xaml;
+using Uno.UI.DevTools.Input;
+using Uno.UI.DevTools.Xaml;
 using Windows.Storage.Streams;
 using Windows.System;
 using Windows.System.Profile;
@@ -601,7 +601,7 @@ internal sealed class MCPHandler
 						// one Item child and count="3".
 						break;
 					}
-					list.Add(new XAttribute("count", enumerable.Count()));
+					list.Add(new XAttribute("count", enumerable.Cast<object>().Count()));
 					element.Add(list);
 				}
 				else
@@ -727,7 +727,7 @@ internal sealed class MCPHandler
 	/// </summary>
 	private static void AppendChildren(XElement parentNode, UIElement parentElement, bool justMyCode, bool includeBounds, bool includeHidden, Point origin)
 	{
-		var children = VisualTreeHelper.GetChildren(parentElement);
+		var children = Enumerable.Range(0, VisualTreeHelper.GetChildrenCount(parentElement)).Select(i => VisualTreeHelper.GetChild(parentElement, i));
 		if (children is null)
 		{
 			return;
