@@ -29,7 +29,7 @@ namespace JalneTec.RenreRix
         /// </summary>
         public static void InitializeLogging()
         {
-            var factory = Microsoft.Extensions.Logging.LoggerFactory.Create(builder => builder.AddConsole());
+            var factory = LoggerFactory.Create(builder => builder.AddConsole());
             Uno.Extensions.LogExtensionPoint.AmbientLoggerFactory = factory;
             Uno.UI.Adapter.Microsoft.Extensions.Logging.LoggingAdapter.Initialize();
         }
