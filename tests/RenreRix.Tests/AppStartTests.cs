@@ -1,6 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
-
 namespace RenreRix.Tests;
 
 [Collection(Port1080.Name)]
@@ -13,9 +10,7 @@ public class AppStartTests
         using var client = await TestNet.WaitFor(() =>
         {
             Assert.False(app.Process.HasExited, app.Output);
-            var attempt = new TcpClient();
-            try { attempt.Connect(IPAddress.Loopback, 1080); return attempt; }
-            catch (SocketException) { attempt.Dispose(); return null; }
+            return TestNet.TryConnect(1080);
         }, 120);
         var stream = client.GetStream();
         await stream.WriteAsync(new byte[] { 5, 1, 0 });

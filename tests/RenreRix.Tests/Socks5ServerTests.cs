@@ -17,12 +17,7 @@ public sealed class Socks5ServerTests : IDisposable
     {
         var port = TestNet.FreePort();
         _ = new Socks5Server(port, username, password, log.Enqueue).RunAsync(stop.Token);
-        var client = await TestNet.WaitFor(() =>
-        {
-            var attempt = new TcpClient();
-            try { attempt.Connect(IPAddress.Loopback, port); return attempt; }
-            catch (SocketException) { attempt.Dispose(); return null; }
-        });
+        var client = await TestNet.WaitFor(() => TestNet.TryConnect(port));
         stop.Token.Register(client.Dispose);
         return client.GetStream();
     }

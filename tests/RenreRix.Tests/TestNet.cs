@@ -30,6 +30,14 @@ internal static class TestNet
         return port;
     }
 
+    /// <summary>A client connected to the local port, or null while nothing listens there.</summary>
+    public static TcpClient? TryConnect(int port)
+    {
+        var attempt = new TcpClient();
+        try { attempt.Connect(IPAddress.Loopback, port); return attempt; }
+        catch (SocketException) { attempt.Dispose(); return null; }
+    }
+
     /// <summary>Echoes every connection's bytes back until the token is cancelled.</summary>
     public static int StartEcho(CancellationToken token)
     {
