@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using Microsoft.UI.Xaml;
 using Uno.UI.Hosting;
+using Velopack;
 
 namespace JalneTec.RenreRix;
 
@@ -8,6 +9,7 @@ public class Program
 {
     static void Main(string[] args)
     {
+        VelopackApp.Build().Run();
         App.InitializeLogging();
         UnoPlatformHostBuilder.Create().App(() => new App()).UseX11().Build().Run();
     }

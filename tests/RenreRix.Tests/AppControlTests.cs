@@ -25,7 +25,9 @@ public sealed class DevServerSession : IDisposable
     private readonly TcpClient connection;
     private readonly StreamWriter writer;
 
-    public DevServerSession()
+    public DevServerSession() : this(null) { }
+
+    internal DevServerSession(string? executable, params (string Name, string Value)[] environment)
     {
         var unitPort = TestNet.FreePort();
         unit.Prefixes.Add($"http://127.0.0.1:{unitPort}/");
@@ -44,7 +46,7 @@ public sealed class DevServerSession : IDisposable
         advertiser.Start();
 
         listener.Start();
-        App = new AppProcess(("DEVSERVER_PORT", ((IPEndPoint)listener.LocalEndpoint).Port.ToString()));
+        App = new AppProcess(executable, [("DEVSERVER_PORT", ((IPEndPoint)listener.LocalEndpoint).Port.ToString()), .. environment]);
         var accept = listener.AcceptTcpClientAsync();
         Assert.True(accept.Wait(TimeSpan.FromSeconds(120)), App.Output);
         connection = accept.Result;

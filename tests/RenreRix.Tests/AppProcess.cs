@@ -8,13 +8,14 @@ internal sealed class AppProcess : IDisposable
 {
     private readonly StringBuilder output = new();
 
-    public AppProcess(params (string Name, string Value)[] environment)
+    public AppProcess(params (string Name, string Value)[] environment) : this(null, environment) { }
+
+    /// <param name="executable">An apphost to start in place of <c>dotnet run</c>.</param>
+    public AppProcess(string? executable, params (string Name, string Value)[] environment)
     {
-        var root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "global.json"))) root = Path.GetDirectoryName(root)!;
-        var info = new ProcessStartInfo("dotnet")
+        var info = new ProcessStartInfo(executable ?? "dotnet",
+            executable is null ? ["run", "--no-build", "--project", Path.Combine(Root, "001_JalneTecRenreRix")] : [])
         {
-            ArgumentList = { "run", "--no-build", "--project", Path.Combine(root, "001_JalneTecRenreRix") },
             RedirectStandardOutput = true,
             RedirectStandardError = true,
         };
@@ -24,6 +25,17 @@ internal sealed class AppProcess : IDisposable
         Process.ErrorDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
         Process.BeginOutputReadLine();
         Process.BeginErrorReadLine();
+    }
+
+    /// <summary>The folder that holds global.json.</summary>
+    public static string Root
+    {
+        get
+        {
+            var root = AppContext.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "global.json"))) root = Path.GetDirectoryName(root)!;
+            return root;
+        }
     }
 
     public Process Process { get; }
