@@ -751,7 +751,7 @@ internal sealed class MCPHandler
 				if (includeBounds)
 				{
 					var offsetRect = offset.OffsetRect(origin);
-					childElement.Add(new XAttribute("bounds", $"{offsetRect.X:0.0},{offsetRect.Y:0.0},{offsetRect.Width:0.0},{offsetRect.Height:0.0}"));
+					childElement.Add(new XAttribute("bounds", FormattableString.Invariant($"{offsetRect.X:0.0},{offsetRect.Y:0.0},{offsetRect.Width:0.0},{offsetRect.Height:0.0}")));
 				}
 
 				// The automation name takes precedence over the element's Name. If neither is set,

@@ -16,6 +16,7 @@ namespace RenreRix.Tests;
 /// <summary>
 /// The built app started with DEVSERVER_PORT pointing at a listener of the test, which plays the dev
 /// server; a JalneTec unit announced on the network gives the window an Identify button to work on.
+/// The app runs under a culture whose decimal separator is a comma.
 /// </summary>
 public sealed class DevServerSession : IDisposable
 {
@@ -25,7 +26,7 @@ public sealed class DevServerSession : IDisposable
     private readonly TcpClient connection;
     private readonly StreamWriter writer;
 
-    public DevServerSession() : this(null) { }
+    public DevServerSession() : this(null, ("LC_ALL", "de_DE.UTF-8")) { }
 
     internal DevServerSession(string? executable, params (string Name, string Value)[] environment)
     {
