@@ -195,7 +195,7 @@ public class Socks5Server
             var upStream = upstream.GetStream();
             var pump1 = PumpAsync(stream, upStream, isUp: true, cancellationToken);
             var pump2 = PumpAsync(upStream, stream, isUp: false, cancellationToken);
-            await Task.WhenAny(pump1, pump2);
+            await Task.WhenAll(pump1, pump2);
         }
         catch (OperationCanceledException)
         {
@@ -225,7 +225,12 @@ public class Socks5Server
             while (true)
             {
                 var read = await source.ReadAsync(buffer, cancellationToken);
-                if (read == 0) break;
+                if (read == 0)
+                {
+                    // A half-close is passed on, so the other direction can still finish its reply.
+                    destination.Socket.Shutdown(SocketShutdown.Send);
+                    break;
+                }
                 await destination.WriteAsync(buffer.AsMemory(0, read), cancellationToken);
                 if (isUp) Interlocked.Add(ref bytesUp, read);
                 else Interlocked.Add(ref bytesDown, read);
@@ -233,7 +238,9 @@ public class Socks5Server
         }
         catch
         {
-            // one side closed
+            // one side closed or failed: both are closed, so the other pump ends too
+            source.Dispose();
+            destination.Dispose();
         }
     }
 

@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Sockets;
 using Haukcode.Mdns;
 using JalneTec.RenreRix.Services;
 
@@ -23,6 +24,11 @@ public class UnitBrowserTests
             ["vendor"] = "JalneTec", ["name"] = "Alpha " + run, ["uuid"] = "sat-" + run, ["role"] = "satellite",
             ["main"] = "MAIN-" + run, ["mainname"] = "announced name", ["host"] = "alpha",
         });
+        using var twin = Announce("alpha2-" + run, new()
+        {
+            ["vendor"] = "jalnetec", ["name"] = "Alpha " + run, ["uuid"] = "SAT-" + run, ["role"] = "satellite",
+            ["main"] = "MAIN-" + run, ["mainname"] = "announced name", ["host"] = "alpha",
+        });
         using var other = Announce("other-" + run, new() { ["vendor"] = "acme", ["name"] = "Other " + run });
         using var browser = new UnitBrowser();
         browser.Start();
@@ -33,6 +39,9 @@ public class UnitBrowserTests
             var mine = browser.Current().Where(u => u.Name.EndsWith(run)).ToList();
             return mine.Count == 2 ? mine : null;
         });
+        // Keys that differ only in case name one unit.
+        await Task.Delay(1000);
+        Assert.Equal(2, browser.Current().Count(u => u.Name.EndsWith(run)));
         Assert.Equal(new[] { "Alpha " + run, "Zeta " + run }, units.Select(u => u.Name));
         Assert.Equal("Satellite of Zeta " + run, units[0].LinkedUnitText);
         Assert.Equal("Main Unit", units[1].LinkedUnitText);
@@ -56,11 +65,22 @@ public class UnitBrowserTests
                 context.Response.Close();
             }
         });
+        // A unit reached over IPv6 answers the one request it gets with 200.
+        var v6 = new TcpListener(IPAddress.IPv6Loopback, 0);
+        v6.Start();
+        _ = Task.Run(async () =>
+        {
+            using var client = await v6.AcceptTcpClientAsync();
+            await client.GetStream().ReadAsync(new byte[4096]);
+            await client.GetStream().WriteAsync("HTTP/1.1 200 OK\r\nContent-Length: 0\r\n\r\n"u8.ToArray());
+            v6.Stop();
+        });
         using var browser = new UnitBrowser();
         DiscoveredUnit Unit(int unitPort, string path) =>
             new("k", "Unit", "", "", "", "", "", IPAddress.Loopback, unitPort, path);
 
         Assert.Null(await browser.IdentifyAsync(Unit(port, "/ok")));
+        Assert.Null(await browser.IdentifyAsync(Unit(((IPEndPoint)v6.LocalEndpoint).Port, "/ok") with { Address = IPAddress.IPv6Loopback }));
         Assert.Equal("500 Internal Server Error", await browser.IdentifyAsync(Unit(port, "/fail")));
         Assert.NotNull(await browser.IdentifyAsync(Unit(TestNet.FreePort(), "/ok")));
     }

@@ -34,13 +34,13 @@ public sealed record DiscoveredUnit(
         _ => null
     };
 
-    public string WebUrl => $"http://{Address}:{Port}/";
+    public string WebUrl => $"http://{new IPEndPoint(Address, Port)}/";
 
     /// <summary>
     /// IdentifyPath is appended straight after the port, so it must start with "/" to form a valid
     /// URL.
     /// </summary>
-    public string IdentifyUrl => $"http://{Address}:{Port}{IdentifyPath}";
+    public string IdentifyUrl => $"http://{new IPEndPoint(Address, Port)}{IdentifyPath}";
 
     /// <summary>One-line human description shown under the unit name.</summary>
     public string Summary
@@ -49,7 +49,7 @@ public sealed record DiscoveredUnit(
         {
             var parts = new List<string> { Name };
             if (!string.IsNullOrEmpty(Serial)) parts.Add($"serial {Serial}");
-            parts.Add($"{Address}:{Port}");
+            parts.Add(new IPEndPoint(Address, Port).ToString());
             if (!string.IsNullOrEmpty(Version)) parts.Add(Version);
             if (!string.IsNullOrEmpty(Model)) parts.Add(Model);
             if (!string.IsNullOrEmpty(HaRole)) parts.Add($"HA {HaRole}");

@@ -95,10 +95,10 @@ public sealed class UnitBrowser : IDisposable
                 MainUnitName: mainName));
         }
 
-        // Grouping on Key is case-sensitive, but the lookup below ignores case. ToDictionary would
-        // throw if two kept keys differed only in case.
+        // Grouping on Key ignores case, like the lookup below, so keys that differ only in case name
+        // one unit.
         var deduped = units
-            .GroupBy(x => x.Key)
+            .GroupBy(x => x.Key, StringComparer.OrdinalIgnoreCase)
             .Select(g => g.First())
             .ToList();
         var byKey = deduped.ToDictionary(x => x.Key, x => x.Name, StringComparer.OrdinalIgnoreCase);
