@@ -4,10 +4,10 @@ namespace JalneTec.RenreRix
 	/// Lets a handler run against the application instance inside an expression and returns that
 	/// same instance, so further calls can chain on it.
 	/// </summary>
-	internal static class App_8caaca8ae684a0604a5b9a19ea51322eXamlApplyExtensions
+	internal static class AppXamlApplyExtensions
 	{
 		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
-		public static global::Microsoft.UI.Xaml.Application App_8caaca8ae684a0604a5b9a19ea51322e_XamlApply(this global::Microsoft.UI.Xaml.Application instance, global::JalneTec.RenreRix.App_8caaca8ae684a0604a5b9a19ea51322eXamlApplyExtensions.XamlApplyHandler0 handler)
+		public static global::Microsoft.UI.Xaml.Application XamlApply(this global::Microsoft.UI.Xaml.Application instance, global::JalneTec.RenreRix.AppXamlApplyExtensions.XamlApplyHandler0 handler)
 		{
 			handler(instance);
 			return instance;

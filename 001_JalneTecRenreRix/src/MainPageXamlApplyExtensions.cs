@@ -4,14 +4,14 @@ namespace JalneTec.RenreRix
 	/// Each overload applies a handler to one element type and returns the same instance, so
 	/// configuration can be written inline where the element is created.
 	/// </summary>
-	internal static class MainPage_b408a8251d0eabf584afff2b7a1f8afcXamlApplyExtensions
+	internal static class MainPageXamlApplyExtensions
 	{
 		/// <summary>
 		/// The handler runs synchronously on the given instance. Whatever it throws reaches the
 		/// caller, and the instance is not returned.
 		/// </summary>
 		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
-		public static global::Microsoft.UI.Xaml.Controls.RowDefinition MainPage_b408a8251d0eabf584afff2b7a1f8afc_XamlApply(this global::Microsoft.UI.Xaml.Controls.RowDefinition instance, global::JalneTec.RenreRix.MainPage_b408a8251d0eabf584afff2b7a1f8afcXamlApplyExtensions.XamlApplyHandler0 handler)
+		public static global::Microsoft.UI.Xaml.Controls.RowDefinition XamlApply(this global::Microsoft.UI.Xaml.Controls.RowDefinition instance, global::JalneTec.RenreRix.MainPageXamlApplyExtensions.XamlApplyHandler0 handler)
 		{
 			handler(instance);
 			return instance;
@@ -21,13 +21,13 @@ namespace JalneTec.RenreRix
 		/// types, so the matching delegate type selects the overload.
 		/// </summary>
 		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
-		public static global::Microsoft.UI.Xaml.Controls.TextBlock MainPage_b408a8251d0eabf584afff2b7a1f8afc_XamlApply(this global::Microsoft.UI.Xaml.Controls.TextBlock instance, global::JalneTec.RenreRix.MainPage_b408a8251d0eabf584afff2b7a1f8afcXamlApplyExtensions.XamlApplyHandler1 handler)
+		public static global::Microsoft.UI.Xaml.Controls.TextBlock XamlApply(this global::Microsoft.UI.Xaml.Controls.TextBlock instance, global::JalneTec.RenreRix.MainPageXamlApplyExtensions.XamlApplyHandler1 handler)
 		{
 			handler(instance);
 			return instance;
 		}
 		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
-		public static global::Microsoft.UI.Xaml.Controls.StackPanel MainPage_b408a8251d0eabf584afff2b7a1f8afc_XamlApply(this global::Microsoft.UI.Xaml.Controls.StackPanel instance, global::JalneTec.RenreRix.MainPage_b408a8251d0eabf584afff2b7a1f8afcXamlApplyExtensions.XamlApplyHandler2 handler)
+		public static global::Microsoft.UI.Xaml.Controls.StackPanel XamlApply(this global::Microsoft.UI.Xaml.Controls.StackPanel instance, global::JalneTec.RenreRix.MainPageXamlApplyExtensions.XamlApplyHandler2 handler)
 		{
 			handler(instance);
 			return instance;
@@ -37,7 +37,7 @@ namespace JalneTec.RenreRix
 		/// namespace too.
 		/// </summary>
 		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
-		public static global::Microsoft.UI.Xaml.Shapes.Ellipse MainPage_b408a8251d0eabf584afff2b7a1f8afc_XamlApply(this global::Microsoft.UI.Xaml.Shapes.Ellipse instance, global::JalneTec.RenreRix.MainPage_b408a8251d0eabf584afff2b7a1f8afcXamlApplyExtensions.XamlApplyHandler3 handler)
+		public static global::Microsoft.UI.Xaml.Shapes.Ellipse XamlApply(this global::Microsoft.UI.Xaml.Shapes.Ellipse instance, global::JalneTec.RenreRix.MainPageXamlApplyExtensions.XamlApplyHandler3 handler)
 		{
 			handler(instance);
 			return instance;
@@ -47,43 +47,43 @@ namespace JalneTec.RenreRix
 		/// definitions can be configured inline as well.
 		/// </summary>
 		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
-		public static global::Microsoft.UI.Xaml.Setter MainPage_b408a8251d0eabf584afff2b7a1f8afc_XamlApply(this global::Microsoft.UI.Xaml.Setter instance, global::JalneTec.RenreRix.MainPage_b408a8251d0eabf584afff2b7a1f8afcXamlApplyExtensions.XamlApplyHandler4 handler)
+		public static global::Microsoft.UI.Xaml.Setter XamlApply(this global::Microsoft.UI.Xaml.Setter instance, global::JalneTec.RenreRix.MainPageXamlApplyExtensions.XamlApplyHandler4 handler)
 		{
 			handler(instance);
 			return instance;
 		}
 		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
-		public static global::Microsoft.UI.Xaml.Style MainPage_b408a8251d0eabf584afff2b7a1f8afc_XamlApply(this global::Microsoft.UI.Xaml.Style instance, global::JalneTec.RenreRix.MainPage_b408a8251d0eabf584afff2b7a1f8afcXamlApplyExtensions.XamlApplyHandler5 handler)
+		public static global::Microsoft.UI.Xaml.Style XamlApply(this global::Microsoft.UI.Xaml.Style instance, global::JalneTec.RenreRix.MainPageXamlApplyExtensions.XamlApplyHandler5 handler)
 		{
 			handler(instance);
 			return instance;
 		}
 		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
-		public static global::Microsoft.UI.Xaml.Controls.ListView MainPage_b408a8251d0eabf584afff2b7a1f8afc_XamlApply(this global::Microsoft.UI.Xaml.Controls.ListView instance, global::JalneTec.RenreRix.MainPage_b408a8251d0eabf584afff2b7a1f8afcXamlApplyExtensions.XamlApplyHandler6 handler)
+		public static global::Microsoft.UI.Xaml.Controls.ListView XamlApply(this global::Microsoft.UI.Xaml.Controls.ListView instance, global::JalneTec.RenreRix.MainPageXamlApplyExtensions.XamlApplyHandler6 handler)
 		{
 			handler(instance);
 			return instance;
 		}
 		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
-		public static global::Microsoft.UI.Xaml.Controls.Border MainPage_b408a8251d0eabf584afff2b7a1f8afc_XamlApply(this global::Microsoft.UI.Xaml.Controls.Border instance, global::JalneTec.RenreRix.MainPage_b408a8251d0eabf584afff2b7a1f8afcXamlApplyExtensions.XamlApplyHandler7 handler)
+		public static global::Microsoft.UI.Xaml.Controls.Border XamlApply(this global::Microsoft.UI.Xaml.Controls.Border instance, global::JalneTec.RenreRix.MainPageXamlApplyExtensions.XamlApplyHandler7 handler)
 		{
 			handler(instance);
 			return instance;
 		}
 		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
-		public static global::Microsoft.UI.Xaml.Controls.Grid MainPage_b408a8251d0eabf584afff2b7a1f8afc_XamlApply(this global::Microsoft.UI.Xaml.Controls.Grid instance, global::JalneTec.RenreRix.MainPage_b408a8251d0eabf584afff2b7a1f8afcXamlApplyExtensions.XamlApplyHandler8 handler)
+		public static global::Microsoft.UI.Xaml.Controls.Grid XamlApply(this global::Microsoft.UI.Xaml.Controls.Grid instance, global::JalneTec.RenreRix.MainPageXamlApplyExtensions.XamlApplyHandler8 handler)
 		{
 			handler(instance);
 			return instance;
 		}
 		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
-		public static global::Microsoft.UI.Xaml.Controls.ColumnDefinition MainPage_b408a8251d0eabf584afff2b7a1f8afc_XamlApply(this global::Microsoft.UI.Xaml.Controls.ColumnDefinition instance, global::JalneTec.RenreRix.MainPage_b408a8251d0eabf584afff2b7a1f8afcXamlApplyExtensions.XamlApplyHandler9 handler)
+		public static global::Microsoft.UI.Xaml.Controls.ColumnDefinition XamlApply(this global::Microsoft.UI.Xaml.Controls.ColumnDefinition instance, global::JalneTec.RenreRix.MainPageXamlApplyExtensions.XamlApplyHandler9 handler)
 		{
 			handler(instance);
 			return instance;
 		}
 		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
-		public static global::Microsoft.UI.Xaml.Controls.Button MainPage_b408a8251d0eabf584afff2b7a1f8afc_XamlApply(this global::Microsoft.UI.Xaml.Controls.Button instance, global::JalneTec.RenreRix.MainPage_b408a8251d0eabf584afff2b7a1f8afcXamlApplyExtensions.XamlApplyHandler10 handler)
+		public static global::Microsoft.UI.Xaml.Controls.Button XamlApply(this global::Microsoft.UI.Xaml.Controls.Button instance, global::JalneTec.RenreRix.MainPageXamlApplyExtensions.XamlApplyHandler10 handler)
 		{
 			handler(instance);
 			return instance;
@@ -93,7 +93,7 @@ namespace JalneTec.RenreRix
 		/// children.
 		/// </summary>
 		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
-		public static global::Microsoft.UI.Xaml.Controls.Page MainPage_b408a8251d0eabf584afff2b7a1f8afc_XamlApply(this global::Microsoft.UI.Xaml.Controls.Page instance, global::JalneTec.RenreRix.MainPage_b408a8251d0eabf584afff2b7a1f8afcXamlApplyExtensions.XamlApplyHandler11 handler)
+		public static global::Microsoft.UI.Xaml.Controls.Page XamlApply(this global::Microsoft.UI.Xaml.Controls.Page instance, global::JalneTec.RenreRix.MainPageXamlApplyExtensions.XamlApplyHandler11 handler)
 		{
 			handler(instance);
 			return instance;
