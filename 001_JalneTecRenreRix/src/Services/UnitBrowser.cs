@@ -88,7 +88,7 @@ public sealed class UnitBrowser : IDisposable
                 Model: model!,
                 HaRole: ha!,
                 Address: address,
-                Port: (int)service.Port,
+                Port: service.Port,
                 IdentifyPath: string.IsNullOrWhiteSpace(identify) ? DefaultIdentifyPath : identify!,
                 LinkedUnitRole: linkedRole,
                 MainUnitKey: mainKey,
@@ -131,11 +131,11 @@ public sealed class UnitBrowser : IDisposable
 
         // Local subnets are the outer loop, so the earliest local subnet wins. If nothing matches,
         // the first advertised address is used.
-        foreach (var (Address, Mask) in local)
+        foreach (var (subnetAddress, subnetMask) in local)
         {
             foreach (var candidate in candidates)
             {
-                if (IsSameSubnet(candidate, Address, Mask)) return candidate;
+                if (IsSameSubnet(candidate, subnetAddress, subnetMask)) return candidate;
             }
         }
         return candidates[0];
