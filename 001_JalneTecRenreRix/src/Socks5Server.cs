@@ -192,9 +192,9 @@ public class Socks5Server
             upstream.NoDelay = true;
             await SendReplyAsync(stream, 0x00 /* succeeded */, cancellationToken);
 
-            var upStream = upstream.GetStream();
-            var pump1 = PumpAsync(stream, upStream, isUp: true, cancellationToken);
-            var pump2 = PumpAsync(upStream, stream, isUp: false, cancellationToken);
+            var upstreamStream = upstream.GetStream();
+            var pump1 = PumpAsync(stream, upstreamStream, isUp: true, cancellationToken);
+            var pump2 = PumpAsync(upstreamStream, stream, isUp: false, cancellationToken);
             await Task.WhenAll(pump1, pump2);
         }
         catch (OperationCanceledException)
