@@ -60,7 +60,7 @@ internal sealed class MCPHandler
 		_frameHandlers.Add(nameof(RequestTypeText), ProcessRequestTypeText);
 		_frameHandlers.Add(nameof(RequestGetVisualTree), ProcessRequestVisualTree);
 		_frameHandlers.Add(nameof(RequestElementAutomationPeerAction), ProcessRequestElementAutomationPeerAction);
-		_frameHandlers.Add(nameof(RequestElementAutomationPeerDefaultAction), ProcessRequestElementAutomationDefaultPeerAction);
+		_frameHandlers.Add(nameof(RequestElementAutomationPeerDefaultAction), ProcessRequestElementAutomationPeerDefaultAction);
 		_frameHandlers.Add(nameof(RequestRuntimeInfo), ProcessRequestRuntimeInfo);
 		_frameHandlers.Add(nameof(RequestGetElementDataContext), ProcessGetElementDataContext);
 
@@ -298,8 +298,7 @@ internal sealed class MCPHandler
 				this.Log().LogDebug("Request pointer click (x:{X};y:{Y};b:{Button};c:{ClickCount};d:{DelayBetweenPressAndRelease})", request.X, request.Y, request.Button, request.ClickCount, request.DelayBetweenPressAndRelease);
 			}
 
-			var result = false;
-			result = await ProcessRequestPointerClickPartial(request);
+			var result = await ProcessRequestPointerClickPartial(request);
 
 			// Send a reply
 			await _remoteControlClient.SendMessage(new RequestPointerClickResponse(request.SequenceId, result));
@@ -416,7 +415,7 @@ internal sealed class MCPHandler
 		}
 	}
 
-	private async Task ProcessRequestElementAutomationDefaultPeerAction(Frame frame)
+	private async Task ProcessRequestElementAutomationPeerDefaultAction(Frame frame)
 	{
 		if (frame.TryGetContent(out RequestElementAutomationPeerDefaultAction? request)
 			&& ClientHotReloadProcessorHelper.GetCurrentWindow()?.Content?.XamlRoot is { } xamlRoot)
