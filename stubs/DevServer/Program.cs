@@ -1,6 +1,6 @@
 // Stand-in for the dev server whose MCP tools drive the app, which isn't here: a console program that
 // listens on 127.0.0.1 at the port given as its argument, takes the app's connection, prints every frame
-// it receives and sends one request per typed command, built with the messages of part 003.
+// it receives and sends one request per typed command, built with the app-control message classes.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
