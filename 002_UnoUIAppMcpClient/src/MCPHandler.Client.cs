@@ -107,7 +107,7 @@ internal sealed class MCPHandler
 	{
 		var frame = args.Frame;
 		// Frames from other scopes are ignored silently.
-		if (frame.Scope == "MCP")
+		if (frame.Scope == MCPScope.Scope)
 		{
 			if (this.Log().IsEnabled(LogLevel.Trace))
 			{
